@@ -6,7 +6,6 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.XPath;
 using System.IO;
-using MiviTec.B2B.Decodificador.schemas.rosettanet.org.PIP.PIP3B18;
 using System.Runtime.Serialization.Formatters;
 
 namespace MiviTec.B2B.Decodificador
