@@ -460,21 +460,27 @@ namespace MiviTec.B2B.Decodificador
 
                         foreach (SerialProduct series in ocSeries)
                         {
+                            if (series.Renglon != productos.Renglon)
+                            {
+                                continue;
+                            }
+
                             oPers.Sentencia = "exec sp_FHL_3b18Det @ID_B2B_3B18_Cab =" + ID_B2B_3B18_Cab.ToString() +
                                              ",@D3B18_Product_Description ='" + SqlTexto(productos.Descripcion) + "'" +
                                               ",@D3B18_Serial_Number='" + SqlTexto(series.NumerodeSerie) + "'" +
                                               ",";
 
-                            oPers.Sentencia = oPers.Sentencia + "@D3B18_Country_Of_Origin='" + SqlTexto(oProducto.PaisOrigen) + "'" +
-                                              " ,@D3B18_Item_ID='" + SqlTexto(oProducto.Claveproducto) + "'" +
+                            oPers.Sentencia = oPers.Sentencia + "@D3B18_Country_Of_Origin='" + SqlTexto(productos.PaisOrigen) + "'" +
+                                              " ,@D3B18_Item_ID='" + SqlTexto(productos.Claveproducto) + "'" +
                                               ",@D3B18_Total_Amount_per_Line ='" + SqlTexto(series.Valor) + "'" +
-                                              ",@D3B18_Quantity='" + SqlTexto(oProducto.CantidadComercial) + "',";
+                                              ",@D3B18_Quantity='" + SqlTexto(productos.CantidadComercial) + "',";
 
                             oPers.Sentencia = oPers.Sentencia + "@D3B18_Line_Number='" + SqlTexto(series.Renglon) + "'" +
-                                              ",@D3B18_License_Exception ='',@D3b18_ECCN ='',@D3B18_HTS_Code='" + SqlTexto(oProducto.FraccionHts) + "'" +
+                                              ",@D3B18_License_Exception ='',@D3b18_ECCN ='',@D3B18_HTS_Code='" + SqlTexto(productos.FraccionHts) + "'" +
                                               ",@D3B18_HTS_Description =''";
 
                             oPers.Sentencia = oPers.Sentencia + ",@D3B18_Unit_Price ='" + SqlTexto(series.Valor) + "',@D3B18_Instructions =''";
+                            oPers.SQLExecute();
                         }
                     }
 
