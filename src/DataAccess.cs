@@ -57,6 +57,13 @@ public class DataAccess
 
     public int SQLExecute()
     {
+        if (TransaccionIniciada)
+        {
+            int l_Resultado = SQLExecute(lConeccion, m_oTran);
+            TerminaTransaccion();
+            return l_Resultado;
+        }
+
         // Throws NullReferenceException if DataBase has no matching connection-strings entry.
         connectionString = System.Configuration.ConfigurationManager.ConnectionStrings[this.DataBase].ConnectionString;
 
@@ -85,6 +92,12 @@ public class DataAccess
 
     public void GetData(ref DataSet Info)
     {           
+        if (TransaccionIniciada)
+        {
+            Info = GetData(lConeccion, m_oTran);
+            TerminaTransaccion();
+            return;
+        }
 
         connectionString = System.Configuration.ConfigurationManager.ConnectionStrings[this.DataBase].ConnectionString;
         DataSet DSAux = new DataSet();
@@ -183,17 +196,38 @@ public class DataAccess
 
             Debug.Print(Sentencia);
 
-            // The using block disposes the connection on exit, so the stored lConeccion and
-            // m_oTran refer to a disposed connection afterwards.
-            using (SqlConnection l_Conn = new SqlConnection(connectionString))
-            {
-                lConeccion = l_Conn;
-                m_oTran = l_Conn.BeginTransaction();
-                lbo_Resultado = true;
-            }
+            lConeccion = new SqlConnection(connectionString);
+            lConeccion.Open();
+            lConeccion.ChangeDatabase(this.DataBase);
+            m_oTran = lConeccion.BeginTransaction();
+            TransaccionIniciada = true;
+            lbo_Resultado = true;
         }
 
         return lbo_Resultado;
+    }
+
+    /// <summary>
+    /// Tras cada sentencia de la transaccion: TerminaOkTransaccion la confirma y DeshacerTransaccion
+    /// la deshace; en ambos casos cierra la conexion.
+    /// </summary>
+    private void TerminaTransaccion()
+    {
+        if (TerminaOkTransaccion)
+        {
+            m_oTran.Commit();
+        }
+        else if (DeshacerTransaccion)
+        {
+            m_oTran.Rollback();
+        }
+        else
+        {
+            return;
+        }
+
+        lConeccion.Close();
+        TransaccionIniciada = false;
     }
 
     #region Propiedades
