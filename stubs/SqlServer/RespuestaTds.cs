@@ -15,11 +15,6 @@ namespace StandIn.SqlServer
 
         private MemoryStream m_Datos = new MemoryStream();
 
-        public long Posicion
-        {
-            get { return m_Datos.Position; }
-        }
-
         public void Limpia()
         {
             m_Datos.SetLength(0);

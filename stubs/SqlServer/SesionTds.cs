@@ -165,11 +165,12 @@ namespace StandIn.SqlServer
         {
             string l_Usuario = CadenaLogin(mensaje, 40);
             string l_Base = CadenaLogin(mensaje, 68);
+            int l_InicioClave = BitConverter.ToUInt16(mensaje, 44);
             byte[] l_Clave = new byte[BitConverter.ToUInt16(mensaje, 46) * 2];
 
             for (int i = 0; i < l_Clave.Length; i++)
             {
-                int l_Byte = mensaje[BitConverter.ToUInt16(mensaje, 44) + i] ^ 0xA5;
+                int l_Byte = mensaje[l_InicioClave + i] ^ 0xA5;
                 l_Clave[i] = (byte)(((l_Byte << 4) | (l_Byte >> 4)) & 0xFF);
             }
 
@@ -191,7 +192,6 @@ namespace StandIn.SqlServer
             {
                 m_Respuesta.Error(18456, 14, "Login failed for user '" + l_Usuario + "'.");
                 m_Respuesta.Fin(0x02, 0, 0);
-                m_Respuesta.Envia(m_Flujo);
                 return false;
             }
 
@@ -243,9 +243,7 @@ namespace StandIn.SqlServer
             }
             catch (NpgsqlException ex)
             {
-                m_Respuesta.Limpia();
-                m_Respuesta.Error(50000, 16, ex is PostgresException ? ((PostgresException)ex).MessageText : ex.Message);
-                m_Respuesta.Fin(0x02, 0, 0);
+                ErrorPostgres(ex);
             }
         }
 
@@ -412,10 +410,18 @@ namespace StandIn.SqlServer
             }
             catch (NpgsqlException ex)
             {
-                m_Respuesta.Limpia();
-                m_Respuesta.Error(50000, 16, ex.Message);
-                m_Respuesta.Fin(0x02, 0, 0);
+                ErrorPostgres(ex);
             }
+        }
+
+        /// <summary>
+        /// Descarta lo que ya se habia escrito y responde ERROR (clase 16) con el mensaje de PostgreSQL.
+        /// </summary>
+        private void ErrorPostgres(NpgsqlException ex)
+        {
+            m_Respuesta.Limpia();
+            m_Respuesta.Error(50000, 16, ex is PostgresException ? ((PostgresException)ex).MessageText : ex.Message);
+            m_Respuesta.Fin(0x02, 0, 0);
         }
 
         private void EjecutaTransaccion(string sentencia)

@@ -66,7 +66,7 @@ namespace MiviTec.B2B.Decodificador.Tests
 
         #region AUXILIARES
 
-        private static DataAccess Datos(string sentencia)
+        internal static DataAccess Datos(string sentencia)
         {
             DataAccess lo_Datos = new DataAccess();
             lo_Datos.DataBase = "FH_CALRANEX";

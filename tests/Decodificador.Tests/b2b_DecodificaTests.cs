@@ -79,11 +79,8 @@ namespace MiviTec.B2B.Decodificador.Tests
 
         private static DataTable Consulta(string sentencia)
         {
-            DataAccess lo_Datos = new DataAccess();
-            lo_Datos.DataBase = "FH_CALRANEX";
-            lo_Datos.Sentencia = sentencia;
             DataSet lo_Ds = null;
-            lo_Datos.GetData(ref lo_Ds);
+            DataAccessTests.Datos(sentencia).GetData(ref lo_Ds);
             return lo_Ds.Tables[0];
         }
 
