@@ -37,8 +37,8 @@ namespace MiviTec.B2B.Decodificador.Tests
             Assert.Equal(0, Program.Main(new[] { l_Archivo }));
 
             DataRow lo_Cabecero = Cabeceros(l_Embarque).Single();
-            Assert.Equal(new[] { "Redes del Pacifico Inc", "Ensambles de Baja SA de CV", "Grupo Ensambles SA de CV", "SO-77810", "1Z999AA10123456784", "18.5", "FCA", "Manejar con cuidado", "San Diego", "MX", "Guadalajara", "2650.00", l_Archivo },
-                new[] { "C3B18_ShipFrom", "C3B18_ShipTo", "C3B18_BillTo", "C3B18_SalesOrderNumber", "C3B18_WayBill", "C3B18_Weight_Value", "C3B18_Incoterms", "C3B18_Instructions", "C3B18_ShipFromCity", "C3B18_ShipToCountry", "C3B18_BillToCity", "C3B18_ValorTotalFactura", "C3B18_Archivo" }.Select(c => lo_Cabecero[c].ToString()));
+            Assert.Equal(new[] { "Redes del Pacifico Inc", "Ensambles de Baja SA de CV", "Grupo Ensambles SA de CV", "SO-77810", "1Z999AA10123456784", "18.5", "18.5", "FCA", "Manejar con cuidado", "San Diego", "US", "Tijuana", "MX", "Guadalajara", "MX", "2650.00", l_Archivo },
+                new[] { "C3B18_ShipFrom", "C3B18_ShipTo", "C3B18_BillTo", "C3B18_SalesOrderNumber", "C3B18_WayBill", "C3B18_Weight_Value", "C3B18_PesoTotal", "C3B18_Incoterms", "C3B18_Instructions", "C3B18_ShipFromCity", "C3B18_ShipFromCountry", "C3B18_ShipToCity", "C3B18_ShipToCountry", "C3B18_BillToCity", "C3B18_BillToCountry", "C3B18_ValorTotalFactura", "C3B18_Archivo" }.Select(c => lo_Cabecero[c].ToString()));
 
             string[] l_Detalles = Detalles(lo_Cabecero["ID_B2B_3B18_Cab"].ToString());
             Assert.Equal(new[]
@@ -50,7 +50,7 @@ namespace MiviTec.B2B.Decodificador.Tests
         }
 
         [Fact]
-        public void b2b_3b18_RechazaUnEmbarqueYaRegistrado()
+        public void b2b_3b18_RechazaUnEmbarqueYaRegistradoYSigueConOtroArchivo()
         {
             string l_Embarque = "EMB-" + Guid.NewGuid().ToString("N");
             string l_Archivo = CopiaMuestra(l_Embarque);
@@ -64,6 +64,11 @@ namespace MiviTec.B2B.Decodificador.Tests
             Assert.Equal("El embarque " + l_Embarque + " ya fue registrado", lo_Decodifica.B2B_Error);
             Assert.Single(Cabeceros(l_Embarque));
             Assert.Equal(3, Detalles(l_Id).Length);
+
+            string l_Otro = "EMB-" + Guid.NewGuid().ToString("N");
+            lo_Decodifica.Archivo = CopiaMuestra(l_Otro);
+            Assert.True(lo_Decodifica.b2b_3b18());
+            Assert.Equal(3, Detalles(Cabeceros(l_Otro).Single()["ID_B2B_3B18_Cab"].ToString()).Length);
         }
 
         #endregion

@@ -251,7 +251,6 @@ namespace MiviTec.B2B.Decodificador
             TransportEventTransportNote = myXPathNav.SelectSingleNode("//dl:Instructions/dl:Notes", nsmgr).Value;
             AddressLine2 = myXPathNav.SelectSingleNode("//ulc:PhysicalAddress/ulc:AddressLine3", nsmgr).Value;
             TotalValue = myXPathNav.SelectSingleNode("//dl:FreightValuation/dl:DeclaredValue/ume:FinancialAmount/ume:Amount", nsmgr).Value;
-            PesoTotal = myXPathNav.SelectSingleNode("//dl:FreightValuation/dl:DeclaredValue/ume:FinancialAmount/ume:Amount", nsmgr).Value;
             #endregion
             
             #region ITERADORES
@@ -316,12 +315,10 @@ namespace MiviTec.B2B.Decodificador
                                         if (node2.Name == "uc:Country")
                                         {
                                             Ship_To_Country = node2.Value;
-                                            ContextNode++;
                                         }
                                         if (node2.Name == "ulc:CityName")
                                         {
                                             Ship_To_City = node2.Value;
-                                            ContextNode++;
                                         }
                                         break;
 
@@ -341,12 +338,10 @@ namespace MiviTec.B2B.Decodificador
                                         if (node2.Name == "uc:Country")
                                         {
                                             Bill_To_Country = node2.Value;
-                                            ContextNode++;
                                         }
                                         if (node2.Name == "ulc:CityName")
                                         {
                                             Bill_To_City = node2.Value;
-                                            ContextNode++;
                                         }
                                         
                                         break;
@@ -366,18 +361,17 @@ namespace MiviTec.B2B.Decodificador
                                         if (node2.Name == "uc:Country")
                                         {
                                             Ship_From_Country = node2.Value;
-                                            ContextNode++;
                                         }
                                         if (node2.Name == "ulc:CityName")
                                         {
                                             Ship_From_City = node2.Value;
-                                            ContextNode++;
                                         }
                                         break;
 
                                 }
                             }
 
+                            ContextNode++;
                         }
                     }
                     GeneralNode++;
@@ -389,6 +383,8 @@ namespace MiviTec.B2B.Decodificador
             #region INSERTAR CABECERO B2B_3B18
          
             oProducto = new Productos();
+            colProductos.Clear();
+            ocSeries.Clear();
             Proc_3b18Det(ref oProducto, ref colProductos);
 
 
