@@ -10,7 +10,11 @@ if [ ! -x /usr/lib/postgresql/15/bin/postgres ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -yq postgresql-15 postgresql-client-15
 fi
 pg_lsclusters -h | grep -q '^15 \+main ' || pg_createcluster 15 main
-pg_lsclusters -h | grep -q '^15 \+main .* online ' || pg_ctlcluster 15 main start
+if ! pg_lsclusters -h | grep -q '^15 \+main .* online '; then
+  # The socket's lock left by a postmaster that was killed refuses the start when its PID is reused.
+  rm -f /var/run/postgresql/.s.PGSQL.5432 /var/run/postgresql/.s.PGSQL.5432.lock
+  pg_ctlcluster 15 main start
+fi
 
 como_postgres() { runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 -tA "$@"; }
 if [ -z "$(como_postgres -c "select 1 from pg_roles where rolname = 'b2b'")" ]; then
