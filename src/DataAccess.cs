@@ -189,7 +189,6 @@ public class DataAccess
         if (IniciarTransaccion)
         {
             connectionString = System.Configuration.ConfigurationManager.ConnectionStrings[this.DataBase].ConnectionString;
-            DataSet DSAux = new DataSet();
 
             if (this.EsDocufy)
                 connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["Docufy"].ConnectionString;

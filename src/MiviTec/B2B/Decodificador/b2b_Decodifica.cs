@@ -1,12 +1,8 @@
 using System;
-using System.Collections.Specialized;
-using System.Text;
 using System.Data;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.XPath;
-using System.IO;
-using System.Runtime.Serialization.Formatters;
 
 namespace MiviTec.B2B.Decodificador
 {
@@ -43,7 +39,6 @@ namespace MiviTec.B2B.Decodificador
 
         private SerialProduct oSeries =null; 
         private SeriesCollection ocSeries = new SeriesCollection();
-        private StringCollection Mycol = new StringCollection();
         private string m_Depura;
         
         #endregion
@@ -174,7 +169,6 @@ namespace MiviTec.B2B.Decodificador
             string AddressLine3SHIPTO = "";            
             string ShipDate = string.Format("{0:yyyMMdd}", DateTime.Now);
             string SalesOrderDate = string.Format("{0:yyyMMdd}", DateTime.Now);
-            string Sentencia = "";
             string TotalValue = "";
             string PesoTotal = "";
             string HouseWaybill = "";
@@ -182,10 +176,6 @@ namespace MiviTec.B2B.Decodificador
             string ChargeCode = "";
             string Quantity_Boxes = "";
             
-           
-            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(Sentencia);
-            MemoryStream msSentencia = new MemoryStream(bytes);
-           
             #endregion
 
             #region OBTENGO DATOS DEL ARCHIVO XML 
@@ -193,10 +183,6 @@ namespace MiviTec.B2B.Decodificador
             // Create an XPathNavigator for each document.
             XPathDocument myXPathDoc1 = new XPathDocument(Archivo);
             XPathNavigator myXPathNav = myXPathDoc1.CreateNavigator();
-
-            XmlDocument xDoc = new XmlDocument();
-            xDoc.Load(Archivo);
-            XmlNodeList Mynodes = xDoc.GetElementsByTagName("LineItem");
 
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(myXPathNav.NameTable);
             nsmgr.AddNamespace("sha", "urn:rosettanet:specification:domain:Shared:xsd:schema:01.17");
@@ -235,9 +221,6 @@ namespace MiviTec.B2B.Decodificador
             nsmgr.AddNamespace("dsh", "urn:rosettanet:specification:domain:Procurement:SpecialHandling:xsd:codelist:01.04");
             nsmgr.AddNamespace("dsdc", "urn:rosettanet:specification:domain:Logistics:ShipDateCode:xsd:codelist:01.03");
 
-            XPathNavigator nav00 = myXPathNav.SelectSingleNode("//ShippingBusinessDocument/ShipmentInformation/DeclarationInformation/Declarant/upi:SpecifiedFullPartner/upi:PartnerIdentification/upi:PartnerName", nsmgr);
-            
-            
 
             //ShipTo
             Ship_From = myXPathNav.SelectSingleNode("//upi:PartnerDescription/upi:FullPartner/uci:ContactInformation/uci:Contact", nsmgr).Value;
