@@ -13,7 +13,7 @@ namespace MiviTec.B2B.Decodificador
         public string PaisOrigen;
 
         /// <summary>
-        /// Ckaveproducto
+        /// Claveproducto
         /// </summary>
         public string Claveproducto;
         /// <summary>

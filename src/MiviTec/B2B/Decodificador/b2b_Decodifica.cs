@@ -140,7 +140,7 @@ namespace MiviTec.B2B.Decodificador
 
             #region VARIABLES
 
-            bool strRetorno = false;
+            bool lbo_Retorno = false;
             
             string DeclarationLocationAddressLine1 = "";
             string AddressLine1 = "";
@@ -153,7 +153,7 @@ namespace MiviTec.B2B.Decodificador
             string ExchangeRate = "1";
             string CurrencyCode = "USD";
             string TransportEventTransportNote = "";
-            string Ship_From = "";
+            string Ship_To_Name = "";
             string Ship_To = "";
             string Bill_To = "";
             string Ship_From_City = "";
@@ -181,8 +181,8 @@ namespace MiviTec.B2B.Decodificador
             #region OBTENGO DATOS DEL ARCHIVO XML 
 
             // Create an XPathNavigator for each document.
-            XPathDocument myXPathDoc1 = new XPathDocument(Archivo);
-            XPathNavigator myXPathNav = myXPathDoc1.CreateNavigator();
+            XPathDocument myXPathDoc = new XPathDocument(Archivo);
+            XPathNavigator myXPathNav = myXPathDoc.CreateNavigator();
 
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(myXPathNav.NameTable);
             nsmgr.AddNamespace("sha", "urn:rosettanet:specification:domain:Shared:xsd:schema:01.17");
@@ -223,7 +223,7 @@ namespace MiviTec.B2B.Decodificador
 
 
             //ShipTo
-            Ship_From = myXPathNav.SelectSingleNode("//upi:PartnerDescription/upi:FullPartner/uci:ContactInformation/uci:Contact", nsmgr).Value;
+            Ship_To_Name = myXPathNav.SelectSingleNode("//upi:PartnerDescription/upi:FullPartner/uci:ContactInformation/uci:Contact", nsmgr).Value;
             AddressLine1 = myXPathNav.SelectSingleNode("//upi:PartnerDescription/upi:FullPartner/ulc:PhysicalAddress/ulc:AddressLine1", nsmgr).Value;
             BusinessDocument_Identifier = myXPathNav.SelectSingleNode("//udc:Identifier", nsmgr).Value ;
             ReferenceDocument_Identifier = myXPathNav.SelectSingleNode("//udc:BusinessDocumentReference/udc:Identifier", nsmgr).Value;
@@ -259,7 +259,7 @@ namespace MiviTec.B2B.Decodificador
                                 case 2:
                                     if (node2.Name == "ulc:AddressLine1")
                                     {
-                                        Ship_From = node2.Value;
+                                        Ship_To_Name = node2.Value;
                                     }
                                     break;
 
@@ -376,7 +376,7 @@ namespace MiviTec.B2B.Decodificador
            
 
             oPers.Sentencia = "exec sp_FHL_3b18Cab @C3B18_ShipFrom ='" + SqlTexto(DeclarationLocationAddressLine1) + "'" +
-              ",@C3B18_ShipTo='" + SqlTexto(Ship_From) + "'" +
+              ",@C3B18_ShipTo='" + SqlTexto(Ship_To_Name) + "'" +
               ",@C3B18_BillTo ='" + SqlTexto(AddressLine1) + "'," +
               " @C3B18_ShipmentNo ='" + SqlTexto(BusinessDocument_Identifier) + "'" +
               ",@C3B18_SalesOrderNumber='" + SqlTexto(ReferenceDocument_Identifier) + "'" +
@@ -426,7 +426,7 @@ namespace MiviTec.B2B.Decodificador
 
                 if (int.Parse(oDts.Tables[0].Rows[0]["Error"].ToString()) != 0)
                 {
-                    strRetorno = false;
+                    lbo_Retorno = false;
                     B2B_Error = oDts.Tables[0].Rows[0]["Descripcion"].ToString().Trim();
                 }
                 else
@@ -463,17 +463,17 @@ namespace MiviTec.B2B.Decodificador
                         }
                     }
 
-                    strRetorno = true;
+                    lbo_Retorno = true;
                 }
             }
             catch (Exception ex)
             {
                 B2B_Error = "SYSTEM_ERROR:(" + ex.Message + ")";
-                strRetorno = false;
+                lbo_Retorno = false;
             }
             #endregion
 
-            return strRetorno;
+            return lbo_Retorno;
         }
 
 
